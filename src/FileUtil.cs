@@ -303,7 +303,7 @@ namespace Dorvitec.CommonUtil
             foreach (FileSystemInfo efsi in di.GetFileSystemInfos())
             {
                 string filename = efsi.FullName.Substring(dirLen + 1);
-                int index = filename.IndexOf('\\');
+                int index = filename.IndexOf(Path.DirectorySeparatorChar);
                 string firstDir = (index <= -1 ? "" : filename.Substring(0, index));
                 if (firstDir.Equals(FileUtil.TempDir, StringComparison.OrdinalIgnoreCase))
                 {
