@@ -27,6 +27,7 @@ namespace Dorvitec.CommonUtil
                 catch
                 {
                     File.Delete(configXml);
+                    ds = new DataSet();
                 }
             }
 
@@ -237,7 +238,7 @@ namespace Dorvitec.CommonUtil
                                 size = zipinput.Read(ifdata, 0, ifdata.Length);
                                 if (size > 0)
                                 {
-                                    target.Write(ifdata, 0, ifdata.Length);
+                                    target.Write(ifdata, 0, size);
                                     ifdata = null;
                                 }
                                 else
