@@ -50,10 +50,10 @@ namespace Dorvitec.CommonUtil
 
         public static string ByteArrayToHexString(byte[] buf)
         {
-            int startInex = 0;
+            int startIndex = 0;
             Type machineKeySectionType = typeof(MachineKeySection);
             MethodInfo byteArrayToHexString = machineKeySectionType.GetMethod("ByteArrayToHexString", BindingFlags.Static | BindingFlags.NonPublic);
-            return (string)byteArrayToHexString.Invoke(null, new object[] { buf, startInex });
+            return (string)byteArrayToHexString.Invoke(null, new object[] { buf, startIndex });
         }
     }
 }
