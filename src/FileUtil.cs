@@ -331,7 +331,7 @@ namespace Dorvitec.CommonUtil
                     dr["fileflag"] = 0;
                 }
                 dr["fullname"] = efsi.FullName;
-                dr["type"] = (((int)efsi.Attributes & 0x10) > 0 ? 1 : 0);
+                dr["type"] = ((efsi.Attributes & FileAttributes.Directory) != 0 ? 1 : 0);
                 dt.Rows.Add(dr);
                 if (dr["type"].Equals(1))
                 {
