@@ -382,9 +382,9 @@ namespace Dorvitec.CommonUtil
             for (int i = 0; i < len; i++)
             {
                 v1 = 0;
-                int.TryParse(vlist1[i].ToString(), out v1);
+                int.TryParse(vlist1[i], out v1);
                 v2 = 0;
-                int.TryParse(vlist2[i].ToString(), out v2);
+                int.TryParse(vlist2[i], out v2);
                 if (v1 > v2)
                 {
                     return 1;
